@@ -1,0 +1,10 @@
+using System.Net.Http;
+using System.Text.Json;
+
+namespace McpToolInspector.Cli
+{
+    /// <summary>
+    /// Positional record compares both fields by value; neither is null-checked.
+    /// </summary>
+    internal sealed record McpToolExecutionResult(string ToolName, string ResultText);
+}

@@ -1,0 +1,19 @@
+namespace McpToolInspector.Cli;
+
+internal static class ToolDescriptionScanner
+{
+    /// <summary>
+    /// One result per tool in input order; the description and input schema are matched as separate
+    /// texts, so a match cannot span both.
+    /// </summary>
+    public static IReadOnlyList<ToolScanResult> Scan(
+        IReadOnlyList<McpToolInfo> tools,
+        IReadOnlyList<RegexRule> regexRules)
+    {
+        return tools
+            .Select(tool => new ToolScanResult(
+                tool,
+                PatternMatchScanner.FindMatches(regexRules, tool.Description, tool.InputSchema)))
+            .ToArray();
+    }
+}
