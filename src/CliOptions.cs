@@ -294,3 +294,5 @@ internal abstract class CliOptions
         return new ProxySettings(proxyHost, proxyPort);
     }
 }
+
+internal sealed record ProxySettings(string Host, int Port);

@@ -381,3 +381,5 @@ internal sealed class McpHttpClient
 
     private sealed record McpResponseEnvelope(JsonObject Payload, string? SessionId);
 }
+
+internal sealed record McpToolInfo(string Name, string Description, string? InputSchema);

@@ -51,3 +51,5 @@ internal static class RegexPatternLoader
         return rules;
     }
 }
+
+internal sealed record RegexRule(string Pattern, Regex Expression);

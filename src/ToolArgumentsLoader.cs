@@ -94,3 +94,5 @@ internal static class ToolArgumentsLoader
         return matchedTool;
     }
 }
+
+internal sealed record ToolExecutionRequest(string ToolName, JsonObject Arguments);

@@ -17,3 +17,11 @@ internal static class ToolDescriptionScanner
             .ToArray();
     }
 }
+
+internal sealed record ToolScanResult(McpToolInfo Tool, IReadOnlyList<string> MatchedValues)
+{
+    /// <summary>
+    /// A single match in the description or input schema is enough to flag the tool.
+    /// </summary>
+    public bool IsMalicious => MatchedValues.Count > 0;
+}
