@@ -57,7 +57,6 @@ internal sealed class McpHttpClient
 
     private async Task<string?> InitializeSessionAsync(Uri endpoint, CancellationToken cancellationToken)
     {
-        string? sessionId = null;
         var initializeEnvelope = await SendRequestAsync(endpoint, "initialize", new JsonObject
         {
             ["protocolVersion"] = "2024-11-05",
@@ -67,11 +66,11 @@ internal sealed class McpHttpClient
                 ["name"] = "MCP-Protect",
                 ["version"] = "1.0.0"
             }
-        }, sessionId, cancellationToken);
+        }, sessionId: null, cancellationToken);
 
         // The session id comes only from the initialize reply's Mcp-Session-Id header. If the
         // server sends none, it stays null and later requests carry no session header.
-        sessionId = initializeEnvelope.SessionId;
+        var sessionId = initializeEnvelope.SessionId;
         await TrySendNotificationAsync(endpoint, "notifications/initialized", null, sessionId, cancellationToken);
         return sessionId;
     }
